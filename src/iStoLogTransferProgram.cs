@@ -211,6 +211,8 @@ namespace iStoLogTransfer
                         
                         case 4:
                             //プロキシサーバ、ポートの手打ち情報を使う
+                            proxy_server = analysis_access_key.GetProxyServer();
+                            proxy_port = analysis_access_key.GetProxyPort();
                             ExecutionLogHandler.LogPrint(ExecutionLogHandler.MSG_DEBUG, ExecutionLogHandler.FUNC_AWS_UPLOAD, "方法4で接続確認を行うプロキシサーバ:" + proxy_server + "プロキシポート:" + proxy_port);
                             connection_info = IsConectSFTPServer(proxy_server, proxy_port, UserId, SftpServerEndPoint, auth_method);
                             break;
