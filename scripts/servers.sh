@@ -30,7 +30,7 @@ wait_port() {
 }
 
 start() {
-    missing=$(for p in mono-complete openssh-server tinyproxy; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
+    missing=$(for p in mono-complete openssh-server tinyproxy; do dpkg-query -W -f '${Status}' "$p" 2>/dev/null | grep -q ' installed' || echo "$p"; done)
     if [ -n "$missing" ]; then
         apt-get update
         DEBIAN_FRONTEND=noninteractive apt-get install -y $missing
