@@ -33,9 +33,9 @@ namespace iStoLogTransfer.Tests
             {
                 Environment.SetEnvironmentVariable(name, null);
             }
-            foreach (var file in Directory.GetFiles(SftpHome).Where(f => !Path.GetFileName(f).StartsWith(".")))
+            foreach (var file in Uploaded())
             {
-                File.Delete(file);
+                File.Delete(Path.Combine(SftpHome, file));
             }
         }
 
