@@ -128,10 +128,10 @@ namespace iStoLogTransfer
                                 StandardOutputEncoding = System.Text.Encoding.Default,
                                 StandardErrorEncoding = System.Text.Encoding.Default
                             });
-                            ps.WaitForExit();
-
                             //NETSHコマンドの結果取得
                             var psOutput = ps.StandardOutput.ReadToEnd();
+
+                            ps.WaitForExit();
 
                             ExecutionLogHandler.LogPrint(ExecutionLogHandler.MSG_TRACE, ExecutionLogHandler.FUNC_AWS_UPLOAD, "netsh winhttp show proxyの出力結果:" + psOutput);
 
@@ -185,10 +185,10 @@ namespace iStoLogTransfer
                             Process process = new Process();
                             process = Process.Start(startInfo);
 
-                            process.WaitForExit();
-
                             // 標準出力の読み取り
                             var output = process.StandardOutput.ReadToEnd();
+
+                            process.WaitForExit();
 
                             ExecutionLogHandler.LogPrint(ExecutionLogHandler.MSG_TRACE, ExecutionLogHandler.FUNC_AWS_UPLOAD, "Get-ItemPropertyの出力結果:" + output);
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using iStoLogTransfer;
 using Xunit;
 
@@ -29,7 +30,7 @@ namespace iStoLogTransfer.Tests
             Directory.CreateDirectory(Path.Combine(work, "up"));
             Environment.CurrentDirectory = work;
             Environment.SetEnvironmentVariable("PATH", Stubs + ":" + OriginalPath);
-            foreach (var name in new[] { "NETSH_WINHTTP_PROXY", "HKCU_PROXY_SERVER", "http_proxy", "HTTP_PROXY", "https_proxy", "HTTPS_PROXY", "all_proxy", "no_proxy" })
+            foreach (var name in new[] { "NETSH_WINHTTP_PROXY", "NETSH_WINHTTP_BYPASS", "HKCU_PROXY_SERVER", "HKCU_PROXY_OVERRIDE", "http_proxy", "HTTP_PROXY", "https_proxy", "HTTPS_PROXY", "all_proxy", "no_proxy" })
             {
                 Environment.SetEnvironmentVariable(name, null);
             }
@@ -82,6 +83,16 @@ namespace iStoLogTransfer.Tests
             return Directory.GetFiles(SftpHome).Select(Path.GetFileName).Where(f => !f.StartsWith(".")).OrderBy(f => f).ToArray();
         }
 
+        // HOST:PORT where nothing listens
+        private static string DeadProxy()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return "127.0.0.1:" + port;
+        }
+
         private static int ProxyConnects()
         {
             return File.ReadAllLines(Path.Combine(Servers, "tinyproxy.log")).Count(l => l.Contains("CONNECT localhost:22"));
@@ -126,10 +137,7 @@ namespace iStoLogTransfer.Tests
             {
                 // access_key.code's proxy lines; a dead WinHTTP proxy that method 1 finds must not replace them
                 WriteAccessCode("client_key", "127.0.0.1", "8888");
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                Environment.SetEnvironmentVariable("NETSH_WINHTTP_PROXY", "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
-                listener.Stop();
+                Environment.SetEnvironmentVariable("NETSH_WINHTTP_PROXY", DeadProxy());
             }
             else
             {
@@ -142,6 +150,24 @@ namespace iStoLogTransfer.Tests
 
             Assert.Contains(string.Format("方法{0} で、SFTPサーバに接続しました。", method), Log());
             Assert.True(ProxyConnects() > connects, "tinyproxy saw no CONNECT");
+        }
+
+        [Fact]
+        public async Task ProxyListingsLongerThanAPipeHoldsAreRead()
+        {
+            // netsh (method 1, a dead proxy) and Get-ItemProperty (method 3, tinyproxy) print bypass lists of about 85 KB
+            WriteAccessCode("client_key");
+            var bypass = string.Join(";", Enumerable.Range(10000, 5000).Select(n => "host" + n + ".example"));
+            Environment.SetEnvironmentVariable("NETSH_WINHTTP_PROXY", DeadProxy());
+            Environment.SetEnvironmentVariable("NETSH_WINHTTP_BYPASS", bypass);
+            Environment.SetEnvironmentVariable("HKCU_PROXY_SERVER", Proxy);
+            Environment.SetEnvironmentVariable("HKCU_PROXY_OVERRIDE", bypass);
+
+            var run = Task.Run(() => iStoLogTransferProgram.MainProgram(new[] { "up", "-C" }));
+
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(60))));
+            Assert.Equal(0, await run);
+            Assert.Contains("方法3 で、SFTPサーバに接続しました。", Log());
         }
 
         [Fact]
