@@ -132,6 +132,7 @@ namespace iStoLogTransfer
                             var psOutput = ps.StandardOutput.ReadToEnd();
 
                             ps.WaitForExit();
+                            ps.Close();
 
                             ExecutionLogHandler.LogPrint(ExecutionLogHandler.MSG_TRACE, ExecutionLogHandler.FUNC_AWS_UPLOAD, "netsh winhttp show proxyの出力結果:" + psOutput);
 
