@@ -138,7 +138,7 @@ namespace iStoLogTransfer
 
                             //結果から、プロキシサーバ情報の抽出
                             //プロキシサーバ情報はない場合、プロキシ情報取得＆接続トライ
-                            var match = System.Text.RegularExpressions.Regex.Match(psOutput, @"プロキシ サーバー:\s*(http://|https://)?([\w\.]+):(\d+)");
+                            var match = System.Text.RegularExpressions.Regex.Match(psOutput, @"プロキシ サーバー:\s*(http://|https://)?([\w\.\-]+):(\d+)");
 
                             if (match.Success)
                             {
