@@ -38,8 +38,8 @@ namespace iStoLogTransfer
                     var fl = list[0]; //ファイル内容
                     var ky = list[1]; //復号化キー
 
-                    var ph = list[2]; //プロキシサーバ情報
-                    var pp = list[3]; //プロキシポート情報
+                    var ph = list.Length > 2 ? list[2] : null; //プロキシサーバ情報
+                    var pp = list.Length > 3 ? list[3] : null; //プロキシポート情報
 
                     ExecutionLogHandler.LogPrint(ExecutionLogHandler.MSG_DEBUG, ExecutionLogHandler.FUNC_AWS_UPLOAD, "iiotコードファイルの内容を復号化します。");
 
