@@ -104,7 +104,7 @@ namespace iStoLogTransfer
                                 throw new Exception("4行目の形式が不正です。'ProxyPort='で始まる必要があります。");
                             }
                             string port_txt = pp.Substring(10).Trim();
-                            if (port_txt != string.Empty && System.Text.RegularExpressions.Regex.IsMatch(port_txt, @"\d+"))
+                            if (port_txt != string.Empty && System.Text.RegularExpressions.Regex.IsMatch(port_txt, @"^\d+$"))
                             {
                                 proxy_port = int.Parse(port_txt);
                             }
