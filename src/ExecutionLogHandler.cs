@@ -43,7 +43,7 @@ namespace iStoLogTransfer
                 using (StreamReader sr = new StreamReader(logConfigName))
                 {
                     //ログ設定ファイルを読み込む
-                    var rlt = sr.ReadToEnd().ToLower().Replace(" ", "").Replace("\t", "").Replace("\n", "").Replace("\r", "");
+                    var rlt = Array.Find(sr.ReadToEnd().ToLower().Replace(" ", "").Replace("\t", "").Replace("\r", "").Split('\n'), l => l.Contains("level=")) ?? "";
                     //iniファイルの記載のうち、ログレベル部分を抜き出してLogLevel変数に利用。
                     if (rlt.Contains("level="))
                     {
