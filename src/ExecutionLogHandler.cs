@@ -18,7 +18,7 @@ namespace iStoLogTransfer
         public const byte FUNC_SIGNATURE   = 3;
 
         //ログレベル情報
-        private static byte logLevel = 3;                   //ログレベルのデフォルトはINFO
+        private static byte logLevel = MSG_INFO;            //ログレベルのデフォルトはINFO
 
         //ログ設定ファイル
         private static string logConfigName = "log_config_for_v_gen2.ini";
