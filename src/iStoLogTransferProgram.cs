@@ -183,8 +183,7 @@ namespace iStoLogTransfer
                             startInfo.UseShellExecute = false;
                             startInfo.RedirectStandardOutput = true;
                             startInfo.RedirectStandardError = false;
-                            Process process = new Process();
-                            process = Process.Start(startInfo);
+                            Process process = Process.Start(startInfo);
 
                             // 標準出力の読み取り
                             var output = process.StandardOutput.ReadToEnd();
