@@ -157,7 +157,7 @@ namespace iStoLogTransfer
                             var target_uri = "https://hoge.fuga.example.com/hogehoge/";
 
                             var targetUri = new Uri(target_uri);
-                            var proxyUri = System.Net.WebRequest.GetSystemWebProxy().GetProxy(new Uri(target_uri));
+                            var proxyUri = System.Net.WebRequest.GetSystemWebProxy().GetProxy(targetUri);
 
 
                             ExecutionLogHandler.LogPrint(ExecutionLogHandler.MSG_TRACE, ExecutionLogHandler.FUNC_AWS_UPLOAD, $"proxyUri={proxyUri}" + $"  proxyUri.Host={proxyUri.Host}");
