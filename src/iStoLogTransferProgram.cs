@@ -147,7 +147,7 @@ namespace iStoLogTransfer
 
                                 ExecutionLogHandler.LogPrint(ExecutionLogHandler.MSG_DEBUG, ExecutionLogHandler.FUNC_AWS_UPLOAD, "方法1で取得したプロキシサーバ:" + proxy_server + "プロキシポート:" + proxy_port);
 
-                                connection_info = IsConectSFTPServer(proxy_server, proxy_port, UserId, SftpServerEndPoint, auth_method);
+                                connection_info = TryConnectSFTPServer(proxy_server, proxy_port, UserId, SftpServerEndPoint, auth_method);
                             }
                             break;
                         
@@ -171,7 +171,7 @@ namespace iStoLogTransfer
 
                                 ExecutionLogHandler.LogPrint(ExecutionLogHandler.MSG_DEBUG, ExecutionLogHandler.FUNC_AWS_UPLOAD, "方法2で取得したプロキシサーバ:" + proxy_server + "プロキシポート:" + proxy_port);
 
-                                connection_info = IsConectSFTPServer(proxy_server, proxy_port, UserId, SftpServerEndPoint, auth_method);
+                                connection_info = TryConnectSFTPServer(proxy_server, proxy_port, UserId, SftpServerEndPoint, auth_method);
                             }
                             break;
                         
@@ -205,7 +205,7 @@ namespace iStoLogTransfer
 
                                 ExecutionLogHandler.LogPrint(ExecutionLogHandler.MSG_DEBUG, ExecutionLogHandler.FUNC_AWS_UPLOAD, "方法3で取得したプロキシサーバ:" + proxy_server + "プロキシポート:" + proxy_port);
 
-                                connection_info = IsConectSFTPServer(proxy_server, proxy_port, UserId, SftpServerEndPoint, auth_method);
+                                connection_info = TryConnectSFTPServer(proxy_server, proxy_port, UserId, SftpServerEndPoint, auth_method);
                             }
                             break;
                         
@@ -214,7 +214,7 @@ namespace iStoLogTransfer
                             proxy_server = analysis_access_key.GetProxyServer();
                             proxy_port = analysis_access_key.GetProxyPort();
                             ExecutionLogHandler.LogPrint(ExecutionLogHandler.MSG_DEBUG, ExecutionLogHandler.FUNC_AWS_UPLOAD, "方法4で接続確認を行うプロキシサーバ:" + proxy_server + "プロキシポート:" + proxy_port);
-                            connection_info = IsConectSFTPServer(proxy_server, proxy_port, UserId, SftpServerEndPoint, auth_method);
+                            connection_info = TryConnectSFTPServer(proxy_server, proxy_port, UserId, SftpServerEndPoint, auth_method);
                             break;
                     }
 
@@ -268,7 +268,7 @@ namespace iStoLogTransfer
 
 
         //SFTPサーバの接続情報取得関数
-        public static ConnectionInfo IsConectSFTPServer(string proxy_server, int proxy_port, string user_id, string sftp_server_end_point, AuthenticationMethod auth_method)
+        public static ConnectionInfo TryConnectSFTPServer(string proxy_server, int proxy_port, string user_id, string sftp_server_end_point, AuthenticationMethod auth_method)
         {
             ConnectionInfo conn_info;
 
