@@ -197,7 +197,7 @@ namespace iStoLogTransfer
                             // プロキシ情報を取得
                             var match3 = System.Text.RegularExpressions.Regex.Match(output, @"ProxyServer\s*:\s*(http://|https://)?([\w\.\-]+):(\d+)");
 
-                            //ProxyServerのconyか報がある場合
+                            //ProxyServerの情報がある場合
                             if (match3.Success)
                             {
                                 proxy_server = match3.Groups[2].Value;
